@@ -187,10 +187,6 @@ namespace POPsService
             }
         }
 
-        /// <summary>
-        /// The first call only creates and subscribes the watcher; Start is called only on later
-        /// calls.
-        /// </summary>
         private void StartNetworkChangeListener()
         {
             if (m_oNotifyAddrChange == null)
@@ -198,10 +194,7 @@ namespace POPsService
                 m_oNotifyAddrChange = new CNotifyAddrChange();
                 m_oNotifyAddrChange.AddrChangedEvent += OnAddrChangedEvent;
             }
-            else
-            {
-                m_oNotifyAddrChange.Start();
-            }
+            m_oNotifyAddrChange.Start();
         }
 
         private void OnAddrChangedEvent(object sender, EventArgs e)

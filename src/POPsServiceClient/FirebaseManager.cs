@@ -1,0 +1,6 @@
+namespace POPsServiceClient
+{
+    public class FirebaseManager
+    {
+    }
+}
