@@ -86,17 +86,21 @@ namespace POPsService
                 if (socketManager != null) { socketManager.SutdownListener(); }
 
                 socketManager = new SocketManager(TimeSpan.FromSeconds(30), commandsReceiver);
+                socketTaskRun = true;
                 Task.Run(async () =>
                 {
-                    socketTaskRun = true;
-                    while (!socketManager.IsListening)
+                    try
                     {
-                        socketManager.StartReceiving();
-                        // An exception thrown inside this loop ends the task without resetting
-                        // socketTaskRun, so later address changes will not restart the listener.
-                        await Task.Delay(10000);
+                        while (!socketManager.IsListening)
+                        {
+                            socketManager.StartReceiving();
+                            await Task.Delay(10000);
+                        }
                     }
-                    socketTaskRun = false;
+                    finally
+                    {
+                        socketTaskRun = false;
+                    }
                 });
             }
             catch (Exception ex)
@@ -152,8 +156,8 @@ namespace POPsService
         }
 
         /// <summary>
-        /// Runs on a background task, so OnStop and OnShutdown return before the listener and hub
-        /// connection are closed.
+        /// Waits for its background task, so the listener and hub connection are closed before
+        /// OnStop and OnShutdown return.
         /// </summary>
         void Disconnnect()
         {
@@ -168,7 +172,7 @@ namespace POPsService
                     }
                 }
                 catch { }
-            });
+            }).Wait();
         }
 
         public static void WriteLog(string log)

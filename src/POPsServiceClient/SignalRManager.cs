@@ -42,7 +42,7 @@ namespace POPsServiceClient
         public void Close()
         {
             ReconnectAlways = false;
-            connection.StopAsync();
+            connection.StopAsync().Wait();
         }
     }
 }
