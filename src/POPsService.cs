@@ -138,28 +138,28 @@ namespace POPsService
 
         protected override void OnStop()
         {
-            Disconnnect();
+            Disconnect();
 
             base.OnStop();
         }
 
         protected override void OnShutdown()
         {
-            Disconnnect();
+            Disconnect();
 
             base.OnShutdown();
         }
 
         private void SystemEvents_SessionEnded(object sender, SessionEndedEventArgs e)
         {
-            Disconnnect();
+            Disconnect();
         }
 
         /// <summary>
         /// Waits for its background task, so the listener and hub connection are closed before
         /// OnStop and OnShutdown return.
         /// </summary>
-        void Disconnnect()
+        void Disconnect()
         {
             Task.Run(() =>
             {
