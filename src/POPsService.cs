@@ -83,7 +83,7 @@ namespace POPsService
         {
             try
             {
-                if (socketManager != null) { socketManager.SutdownListener(); }
+                if (socketManager != null) { socketManager.ShutdownListener(); }
 
                 socketManager = new SocketManager(TimeSpan.FromSeconds(30), commandsReceiver);
                 socketTaskRun = true;
@@ -167,7 +167,7 @@ namespace POPsService
                 {
                     if (GetUsername() != null)
                     {
-                        socketManager?.SutdownListener();
+                        socketManager?.ShutdownListener();
                         signalManager?.Close();
                     }
                 }

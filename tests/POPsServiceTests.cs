@@ -62,13 +62,13 @@ public class POPsServiceTests
         RunsDBCommands(Send);
         Assert.Contains("DBDrop", File.ReadAllText("error.log"));
         WaitFor(() => !(bool)Get("socketTaskRun"));
-        Socket.SutdownListener();
+        Socket.ShutdownListener();
         Assert.Throws<SocketException>(() => Send("{}"));
         Ip("add");
         WaitFor(() => Socket.IsListening);
         Ip("del");
         WaitFor(() => !(bool)Get("socketTaskRun"));
-        Socket.SutdownListener();
+        Socket.ShutdownListener();
     }
 
     [Fact]

@@ -58,7 +58,7 @@ namespace POPsServiceClient
             }
         }
 
-        public void SutdownListener()
+        public void ShutdownListener()
         {
             IsListening = false;
             listener?.Stop();
