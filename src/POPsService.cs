@@ -46,7 +46,7 @@ namespace POPsService
                     clsUtil.SetDomainCulture();
                     clsUtil.setempno("100000");
                     Initializer.Init(new Initializer.ApiConfig { DpTimeout = 300 }, orddisp: new OrdCommon());
-                    clsConfig.initLang(clsUtil.readini("LOCALE", "LANG").ToUpper(), ZENMETOR.Util.clsUtil.readini("LOCALE", "PRT_LANG").ToUpper());
+                    clsConfig.initLang(clsUtil.readini("LOCALE", "LANG").ToUpper(), clsUtil.readini("LOCALE", "PRT_LANG").ToUpper());
                     ActiviationHelper.Init(clsConfig.GetPostype(), s => clsDBProcess.DBSelect(s), n => clsDBProcess.DBExec(n));
                     var reg_info = ActiviationHelper.GetInfo();
 
